@@ -6,6 +6,8 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 
 namespace TelnetServer {
+    public delegate void ReceivedData(byte[] data);
+
     public class TTelnetServer {
         public int ServerPort = 23;
         public int Baudrate = 19200;
