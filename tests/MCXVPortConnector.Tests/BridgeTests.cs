@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Net;
@@ -27,6 +28,8 @@ namespace MCXVPortConnector.Tests
             Program.mcx.VCanConnected = true;
             Program.mcx.TelnetServerPort = FreePort();
             frmMain.DebugMyKCommunication = false;
+            frmMain.CanLogEnabled = false;
+            frmMain.TimeFormat = 0;
         }
 
         public void Dispose()
@@ -63,6 +66,15 @@ namespace MCXVPortConnector.Tests
         {
             Program.mcx.Start(new SerialPort(), id);
             WaitFor(() => MyK.AcqMode != -1);
+        }
+
+        private frmMain StartWindow()
+        {
+            frmMain form = new frmMain();
+            form.Show();
+            Find<Button>(form, "btnStart").PerformClick();
+            WaitFor(() => MyK.AcqMode != -1);
+            return form;
         }
 
         internal static TcpClient ConnectTelnet(int port)
@@ -130,13 +142,9 @@ namespace MCXVPortConnector.Tests
             Program.mcx.cbCANLogger += logger;
             try
             {
-                using (frmMain form = new frmMain())
+                using (frmMain form = StartWindow())
                 {
-                    form.Show();
-                    Button start = Find<Button>(form, "btnStart");
-                    start.PerformClick();
-                    Assert.Equal("Stop", start.Text);
-                    WaitFor(() => MyK.AcqMode != -1);
+                    Assert.Equal("Stop", Find<Button>(form, "btnStart").Text);
 
                     MCXSimulatorInterface.ControllerWriteCAN(0x181, 0, new byte[] { 1, 2 });
                     WaitFor(() => MyK.CanWritten.Count == 1);
@@ -231,6 +239,86 @@ namespace MCXVPortConnector.Tests
             MyK.SmartAlive = true;
             MCXSimulatorInterface.ControllerWriteCAN(0x8006, 1, new byte[0]);
             WaitFor(() => Program.mcx.IsAlive(6) == 2);
+        }
+
+        [Fact]
+        public void MainWindowLogsFramesAsCanConfigShapesThem()
+        {
+            string file = Path.GetTempFileName();
+            frmMain.CanHideHB = true;
+            frmMain.CanLogDecodeFrames = true;
+            frmMain.CanLogEnabled = true;
+            frmMain.CanLogFile = file;
+            using (frmMain form = StartWindow())
+            {
+                ListBox log = Find<ListBox>(form, "lstLog");
+                MyK.DeliverCANframe(0x705, false, new byte[] { 5 });
+                MyK.DeliverCANframe(0x185, false, new byte[] { 1, 0xAB });
+                WaitFor(() => log.Items.Count == 1);
+                Assert.Equal("185 2 01 AB  TPDO1 node 5", log.Items[0]);
+
+                frmMain.TimeFormat = 3;
+                frmMain.CanHideHB = false;
+                frmMain.CanLogDecodeFrames = false;
+                MyK.DeliverCANframe(0x705, false, new byte[] { 5 });
+                WaitFor(() => log.Items.Count == 2);
+                Assert.Matches(@"^\d\d:\d\d:\d\d\.\d{3} 705 1 05$", (string)log.Items[1]);
+                form.Close();
+                Assert.Equal(log.Items.Cast<string>(), File.ReadAllLines(file));
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void SendRowSendsCanAndComFrames()
+        {
+            frmMain.CanLogDecodeFrames = false;
+            using (frmMain form = StartWindow())
+            {
+                TextBox text = Find<TextBox>(form, "txtSend");
+                text.Text = "185 01 02";
+                Find<Button>(form, "btnSendCAN").PerformClick();
+                Assert.Equal(0x185u, MyK.CanWritten.Single().Item1);
+                Assert.Equal(new byte[] { 1, 2 }, MyK.CanWritten.Single().Item2);
+                Assert.Equal(new byte[] { 1, 2 }, MCXSimulatorInterface.ControllerReadCAN().Item3);
+
+                text.Text = "hello";
+                Find<Button>(form, "btnSendCOM").PerformClick();
+                Assert.Equal(new byte[] { 0x68, 0x65, 0x6C, 0x6C, 0x6F }, MCXSimulatorInterface.ControllerReadCom(1));
+                Assert.Equal(new byte[] { 0x68, 0x65, 0x6C, 0x6C, 0x6F }, MyK.RS485Written);
+
+                text.Text = "18G";
+                Find<Button>(form, "btnSendCAN").PerformClick();
+                Assert.Single(MyK.CanWritten);
+                Label status = Find<Label>(form, "lblStatus");
+                WaitFor(() => status.Text.Contains("Not a hex frame"));
+                Assert.StartsWith("CAN Tx: 1  Rx: 1   COM Tx: 1  Rx: 1", status.Text);
+                Assert.Equal(new object[] { "185 2 01 02", "COM 68 65 6C 6C 6F" }, Find<ListBox>(form, "lstLog").Items.Cast<object>());
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void DebugModeLeavesTheVirtualCanAlone()
+        {
+            frmMain.CanLogDecodeFrames = false;
+            using (frmMain form = StartWindow())
+            {
+                Find<CheckBox>(form, "chkDebugMyK").Checked = true;
+                MyK.DeliverCANframe(0x181, false, new byte[] { 7 });
+                Assert.Null(MCXSimulatorInterface.ControllerReadCAN());
+                MCXSimulatorInterface.ControllerWriteCAN(0x201, 0, new byte[] { 8 });
+                ListBox log = Find<ListBox>(form, "lstLog");
+                WaitFor(() => log.Items.Count == 1);
+                Assert.Equal("181 1 07", log.Items[0]);
+                Thread.Sleep(100);
+                Assert.Empty(MyK.CanWritten);
+                uint cobid;
+                byte ext, sz;
+                Assert.Equal(1, MCXSimulatorInterface.ReadFromVCAN(out cobid, out ext, out sz, new byte[8]));
+                Assert.Equal(0x201u, cobid);
+                form.Close();
+            }
         }
     }
 }
