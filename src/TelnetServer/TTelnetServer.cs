@@ -152,6 +152,8 @@ namespace TelnetServer {
                     } else if (xBuffer[j + 1] == 0xff) {
                         i++;
                         j++;
+                    } else if (xBuffer[j + 1] >= 251 && j + 2 < xBuffer.Length) {  // WILL, WONT, DO, DONT: IAC, command, option
+                        j += 2;
                     } else {
                         j++;
                     }

@@ -39,5 +39,12 @@ namespace MCXVPortConnector.Tests
             Assert.Equal(9600, server.Baudrate);
             Assert.Equal(2, server.Parity);
         }
+
+        [Fact]
+        public void OptionNegotiationIsTakenOutWithItsOptionByte()
+        {
+            List<byte> received = Exchange(new TTelnetServer(), new byte[] { 0x68, 0x69, 255, 251, 44, 255, 253, 1, 0x58 }, 3);
+            Assert.Equal(new byte[] { 0x68, 0x69, 0x58 }, received);
+        }
     }
 }
