@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.IO.Ports;
 using System.Windows.Forms;
 using System.Threading;
@@ -64,7 +65,7 @@ namespace MCXVPortConnector {
         private bool[] isAliveDevice_tmp = new bool[128];
         private DateTime StartTimeAlive;
         private void ThreadProc() {
-            byte[] b = new byte[1024];
+            byte[] b = new byte[255];	// RS485Write takes a byte count: read at most 255 bytes a cycle
             dll.InvokeReset ();
             
             if (MyK_ID == null) {
@@ -255,11 +256,11 @@ namespace MCXVPortConnector {
 
 		public void SendCOMFrame (byte[] data) {
 			MCXSimulator.MCXSimulatorInterface.WriteToVCom (comMyKtoVcom, data.Length, data);
-			if (comMyKtoVcom != 0) MyK.RS485Write ((byte)data.Length, data);
-			TelnetServer.Write (data, 0, (byte)data.Length);
+			if (comMyKtoVcom != 0) for (int i = 0; i < data.Length; i += 255) MyK.RS485Write ((byte)Math.Min (data.Length - i, 255), data.Skip (i).ToArray ());
+			TelnetServer.Write (data, 0, data.Length);
 			if (cbCOMLogger != null) cbCOMLogger (data.Length, data, 0);
-			COM1BytesTx++;
-			COM1BytesRx++;
+			COM1BytesTx += data.Length;
+			COM1BytesRx += data.Length;
 		}
 	}
 }

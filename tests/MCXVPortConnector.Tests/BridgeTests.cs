@@ -221,6 +221,11 @@ namespace MCXVPortConnector.Tests
                 Assert.Equal(new byte[] { 0x31 }, MCXSimulatorInterface.ControllerReadCom(1));
                 Assert.Equal(3, Program.mcx.COM1BytesTx);
                 Assert.Equal(3, Program.mcx.COM1BytesRx);
+
+                byte[] longFrame = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+                MCXSimulatorInterface.ControllerWriteCom(1, longFrame);
+                WaitFor(() => { lock (MyK.RS485Written) return MyK.RS485Written.Count >= 303; });
+                Assert.Equal(longFrame, MyK.RS485Written.Skip(3));
             }
         }
 
@@ -292,7 +297,7 @@ namespace MCXVPortConnector.Tests
                 Assert.Single(MyK.CanWritten);
                 Label status = Find<Label>(form, "lblStatus");
                 WaitFor(() => status.Text.Contains("Not a hex frame"));
-                Assert.StartsWith("CAN Tx: 1  Rx: 1   COM Tx: 1  Rx: 1", status.Text);
+                Assert.StartsWith("CAN Tx: 1  Rx: 1   COM Tx: 5  Rx: 5", status.Text);
                 Assert.Equal(new object[] { "185 2 01 02", "COM 68 65 6C 6C 6F" }, Find<ListBox>(form, "lstLog").Items.Cast<object>());
                 form.Close();
             }
