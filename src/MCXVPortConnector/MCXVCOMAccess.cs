@@ -65,7 +65,7 @@ namespace MCXVPortConnector {
         private bool[] isAliveDevice_tmp = new bool[128];
         private DateTime StartTimeAlive;
         private void ThreadProc() {
-            byte[] b = new byte[255];	// RS485Write takes a byte count: read at most 255 bytes a cycle
+            byte[] b = new byte[byte.MaxValue];	// RS485Write takes a byte count: read at most 255 bytes a cycle
             dll.InvokeReset ();
             
             if (MyK_ID == null) {
@@ -256,7 +256,7 @@ namespace MCXVPortConnector {
 
 		public void SendCOMFrame (byte[] data) {
 			MCXSimulator.MCXSimulatorInterface.WriteToVCom (comMyKtoVcom, data.Length, data);
-			if (comMyKtoVcom != 0) for (int i = 0; i < data.Length; i += 255) MyK.RS485Write ((byte)Math.Min (data.Length - i, 255), data.Skip (i).ToArray ());
+			if (comMyKtoVcom != 0) for (int i = 0; i < data.Length; i += byte.MaxValue) MyK.RS485Write ((byte)Math.Min (data.Length - i, byte.MaxValue), data.Skip (i).ToArray ());
 			TelnetServer.Write (data, 0, data.Length);
 			if (cbCOMLogger != null) cbCOMLogger (data.Length, data, 0);
 			COM1BytesTx += data.Length;
